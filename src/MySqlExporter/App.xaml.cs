@@ -1,0 +1,8 @@
+using System.Windows;
+using System.Windows.Threading;
+
+namespace MySqlExporter;
+
+public partial class App : Application
+{
+}

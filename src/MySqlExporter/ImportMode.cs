@@ -1,0 +1,11 @@
+namespace MySqlExporter
+{
+    public enum ImportMode
+    {
+        Replace,
+
+        Upsert,
+
+        InsertNew
+    }
+}
