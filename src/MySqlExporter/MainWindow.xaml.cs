@@ -38,6 +38,7 @@ namespace MySqlExporter
                 UserID   = TxtUserId.Text.Trim(),
                 Password = TxtPassword.Password,
                 Database = database,
+                UseAffectedRows = true,
             };
             return builder.ConnectionString;
         }
