@@ -328,7 +328,7 @@ namespace MySqlExporter
                                     cell.Value = dt;
                                 else if (value is bool b)
                                     cell.Value = b;
-                                else if (decimal.TryParse(value.ToString(), out var dec))
+                                else if (value is not string && decimal.TryParse(value.ToString(), out var dec))
                                     cell.Value = dec;
                                 else
                                     cell.Value = value.ToString();
@@ -396,7 +396,7 @@ namespace MySqlExporter
                 var confirm = System.Windows.MessageBox.Show(
                     "You chose REPLACE ALL.\n\n" +
                     "This will permanently DELETE every row in the following table(s) " +
-                    "and reset their auto-increment counter before importing:\n\n" +
+                    "before importing, then reset their auto-increment counter:\n\n" +
                     $"• {string.Join("\n• ", selectedTables)}\n\n" +
                     "This action CANNOT be undone. Continue?",
                     "Confirm Replace — Destructive Operation",
@@ -451,9 +451,9 @@ namespace MySqlExporter
                         for (int c = 1; c <= colCount; c++)
                         {
                             var header = headerRow.Cell(c).GetString().Trim();
-                            if (!string.IsNullOrEmpty(header)) excelCols.Add(header);
+                            excelCols.Add(header);
                         }
-                        if (excelCols.Count == 0) continue;
+                        if (excelCols.All(string.IsNullOrEmpty)) continue;
 
                         using var conn = new MySqlConnection(_connectionString);
                         conn.Open();
@@ -495,7 +495,7 @@ namespace MySqlExporter
                             _ => throw new InvalidOperationException("Unknown import mode.")
                         };
 
-                        // For Replace: disable FK checks so TRUNCATE works even with
+                        // For Replace: disable FK checks so DELETE works even with
                         // child tables still holding references.
                         using var txn = conn.BeginTransaction();
                         try
@@ -503,7 +503,7 @@ namespace MySqlExporter
                             if (mode == ImportMode.Replace)
                             {
                                 new MySqlCommand("SET FOREIGN_KEY_CHECKS=0;", conn, txn).ExecuteNonQuery();
-                                new MySqlCommand($"TRUNCATE TABLE {QuoteIdentifier(tableName)};", conn, txn).ExecuteNonQuery();
+                                new MySqlCommand($"DELETE FROM {QuoteIdentifier(tableName)};", conn, txn).ExecuteNonQuery();
                                 new MySqlCommand("SET FOREIGN_KEY_CHECKS=1;", conn, txn).ExecuteNonQuery();
                             }
 
@@ -554,7 +554,6 @@ namespace MySqlExporter
                             {
                                 new MySqlCommand("SET FOREIGN_KEY_CHECKS=0;", conn, txn2).ExecuteNonQuery();
                                 new MySqlCommand($"DELETE FROM {QuoteIdentifier(tableName)};", conn, txn2).ExecuteNonQuery();
-                                new MySqlCommand($"ALTER TABLE {QuoteIdentifier(tableName)} AUTO_INCREMENT=1;", conn, txn2).ExecuteNonQuery();
                                 new MySqlCommand("SET FOREIGN_KEY_CHECKS=1;", conn, txn2).ExecuteNonQuery();
 
                                 for (int r = 1; r < allRows.Count; r++)
@@ -585,6 +584,10 @@ namespace MySqlExporter
                             txn.Rollback();
                             throw;
                         }
+
+                        // ALTER TABLE commits at once, so reset AUTO_INCREMENT only after the rows are in
+                        if (mode == ImportMode.Replace)
+                            new MySqlCommand($"ALTER TABLE {QuoteIdentifier(tableName)} AUTO_INCREMENT=1;", conn).ExecuteNonQuery();
                     }
                 });
 
