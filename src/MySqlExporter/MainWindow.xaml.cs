@@ -328,7 +328,8 @@ namespace MySqlExporter
                                     cell.Value = dt;
                                 else if (value is bool b)
                                     cell.Value = b;
-                                else if (value is not string && decimal.TryParse(value.ToString(), out var dec))
+                                else if (value is not string && decimal.TryParse(value.ToString(), out var dec)
+                                         && (value is double || (decimal)(double)dec == dec)) // Excel numbers are doubles
                                     cell.Value = dec;
                                 else
                                     cell.Value = value.ToString();
