@@ -24,8 +24,8 @@ namespace MySqlExporter
         // INFO PAGE NAVIGATION
         private void OpenWindow_Click(object sender, RoutedEventArgs e)
         {
-            About est = new About();
-            est.Show();
+            About aboutWindow = new About();
+            aboutWindow.Show();
         }
 
         // HELPERS
@@ -236,11 +236,11 @@ namespace MySqlExporter
         private void TableCheckBox_Changed(object sender, RoutedEventArgs e)
         {
             if (_isBulkSelecting) return;
-            var all     = GetTableCheckBoxes();
-            var checked_ = all.Count(c => c.IsChecked == true);
+            var all          = GetTableCheckBoxes();
+            var checkedCount = all.Count(c => c.IsChecked == true);
             _isBulkSelecting = true;
-            ChkSelectAll.IsChecked = checked_ == all.Count ? true
-                                   : checked_ == 0         ? false
+            ChkSelectAll.IsChecked = checkedCount == all.Count ? true
+                                   : checkedCount == 0         ? false
                                    : (bool?)null;
             _isBulkSelecting = false;
         }
