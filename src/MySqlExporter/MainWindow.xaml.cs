@@ -174,7 +174,7 @@ namespace MySqlExporter
                     conn.Open();
 
                     using var cmd = new MySqlCommand(
-                        $"SHOW TABLES;",
+                        "SHOW TABLES;",
                         conn);
                     using var reader = cmd.ExecuteReader();
 
@@ -241,7 +241,7 @@ namespace MySqlExporter
             _isBulkSelecting = true;
             ChkSelectAll.IsChecked = checkedCount == all.Count ? true
                                    : checkedCount == 0         ? false
-                                   : (bool?)null;
+                                   : null;
             _isBulkSelecting = false;
         }
 
@@ -489,7 +489,7 @@ namespace MySqlExporter
                             // Upsert — INSERT ON DUPLICATE KEY UPDATE
                             ImportMode.Upsert    =>
                                 $"INSERT INTO {QuoteIdentifier(tableName)} ({colList}) VALUES ({paramList}) " +
-                                $"ON DUPLICATE KEY UPDATE " +
+                                "ON DUPLICATE KEY UPDATE " +
                                 $"{string.Join(", ", validExcelCols.Select(c => $"{QuoteIdentifier(c)}=VALUES({QuoteIdentifier(c)})"))};",
                             // InsertNew — INSERT IGNORE skips rows that would cause duplicate key
                             ImportMode.InsertNew => $"INSERT IGNORE INTO {QuoteIdentifier(tableName)} ({colList}) VALUES ({paramList});",
