@@ -602,14 +602,13 @@ namespace MySqlExporter
                 if (errors.Count > 0) resultMsg += $" {errors.Count} warning(s).";
                 SetStatus(resultMsg);
 
-                var modeDoneLabel = mode switch
+                var msg = mode switch
                 {
                     ImportMode.Replace   => $"Replace finished!\n\n• {totalInserted} row(s) imported.",
                     ImportMode.Upsert    => $"Merge finished!\n\n• {totalInserted} row(s) inserted\n• {totalUpdated} row(s) updated\n• {totalSkipped} row(s) unchanged",
                     ImportMode.InsertNew => $"Insert finished!\n\n• {totalInserted} new row(s) added\n• {totalSkipped} row(s) skipped (duplicate)",
                     _                    => "Import complete."
                 };
-                var msg = modeDoneLabel;
                 if (errors.Count > 0)
                     msg += "\n\nWarnings:\n" + string.Join("\n", errors);
 
